@@ -1,0 +1,93 @@
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    using System;
+    using System.Linq;
+    using Oblatix.ManicTime.Common;
+    using Oblatix.ManicTime.Plugins;
+    using Oblatix.ManicTime.Plugins.Activities;
+    using Oblatix.ManicTime.Plugins.Groups;
+    using Oblatix.ManicTime.Shared.AppSettings;
+    using Oblatix.ManicTime.Shared.DayStartShifting;
+    using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+    using Oblatix.ManicTime.Shared.Time;
+
+    /// <summary>
+    /// Turns the events of the chosen calendars into activities, with one group per calendar, all
+    /// limited to the requested range.
+    /// </summary>
+    public class GoogleCalendarImporter
+    {
+        private readonly GoogleCalendarService googleCalendarService;
+        private readonly GlobalAppSettings globalAppSettings;
+
+        public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+        {
+            this.googleCalendarService = googleCalendarService;
+            this.globalAppSettings = globalAppSettings;
+        }
+
+        public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, System.DateTime from, System.DateTime to)
+        {
+            // Blocks on the async fetch with .Result, so this call waits until every calendar has
+            // been returned.
+            return this.googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result
+                .SelectMany(a =>
+                {
+                    Group group = createGroup();
+                    group.Color = a.Color;
+                    group.DisplayName = a.Title;
+                    group.DisplayKey = group.DisplayName;
+                    // Read for each calendar so the filter below compares the range bounds against
+                    // day starts that use the current shift setting.
+                    DayStartShift dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
+                    ((TimelineEntity)group).SourceId = a.Id;
+                    return a.CalendarEvents.Where(a =>
+                    {
+                        if (!a.IsAllDay)
+                        {
+                            var eventStartTime = a.StartTime;
+                            // A timed event is kept if it starts after the shifted start of the
+                            // range or ends before the shifted start of the last day.
+                            if (DateTimeHelper.FromUnshiftedDateTime(eventStartTime.DateTime) > from.AsStartDate(dayStartShift))
+                            {
+                                return true;
+                            }
+
+                            var eventEndTime = a.EndTime;
+                            return DateTimeHelper.FromUnshiftedDateTime(eventEndTime.DateTime) < to.AsStartDate(dayStartShift);
+                        }
+
+                        // All-day events are always kept and stretched over the whole range below.
+                        return true;
+                    }).Select(a =>
+                    {
+                        var activity = createActivity();
+                        // Prefixing the group id keeps event ids from different calendars apart.
+                        activity.SourceId = $"{group.GroupId}:{a.Id}";
+                        // The location is added in parentheses only when set, e.g. "Standup (Room
+                        // 4)", otherwise just "Standup".
+                        activity.DisplayName = a.Summary + ($"{(string.IsNullOrEmpty(a.Location) ? "" : " (")}{a.Location}{(string.IsNullOrEmpty(a.Location) ? "" : ")")}");
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(a.Description);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(a.Description);
+                        activity.Group = group;
+                        if (a.IsAllDay)
+                        {
+                            activity.StartTime = from;
+                            activity.EndTime = to;
+                            activity.IsActive = true;
+                        }
+                        else
+                        {
+                            // Times are clamped to the range, so an event from 08:00 to 11:00 with
+                            // a range starting at 09:00 gives 09:00 to 11:00.
+                            activity.StartTime = from > a.StartTime.DateTime ? from : a.StartTime.DateTime;
+                            activity.EndTime = to < a.EndTime.DateTime ? to : a.EndTime.DateTime;
+                        }
+
+                        return activity;
+                    });
+                })
+                .ToArray();
+        }
+    }
+}
