@@ -21,7 +21,7 @@ public partial class DocumentSocketServer
         Timer timer = new Timer()
         {
             AutoReset = true,
-            Interval = _browserMessageCacheCleanupInterval
+            Interval = TimeSpan.FromMinutes(_browserMessageCacheCleanupInterval).TotalMilliseconds
         };
         timer.Elapsed += CleanupBrowserMessageCache;
         timer.Start();
