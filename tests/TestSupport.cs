@@ -35,3 +35,18 @@ static class TestSupport
         return value;
     }
 }
+
+static class SharedFiles
+{
+    /// <summary>shared/ beside the repository: real jump-list files to read.</summary>
+    public static string JumpLists
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Plugins.slnx")))
+                dir = dir.Parent!;
+            return Path.Combine(dir.Parent!.FullName, "shared", "jumplists");
+        }
+    }
+}
