@@ -70,3 +70,19 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
         public ApplicationStatusPriority ApplicationStatusPriority { get; set; }
     }
 }
+
+namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking
+{
+    using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+    /// <summary>A retriever for one application: asks the subclass only for a process it accepts.</summary>
+    public abstract class DocumentRetreiverBase : IDocumentRetreiver
+    {
+        public DocumentInfo? GetDocument(ApplicationInfo application)
+            => CheckForProcess(application) ? GetDocumentInfo(application) : null;
+
+        protected abstract bool CheckForProcess(ApplicationInfo application);
+
+        protected abstract DocumentInfo? GetDocumentInfo(ApplicationInfo application);
+    }
+}
