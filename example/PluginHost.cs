@@ -1,5 +1,11 @@
 using System.Reflection;
+using System.Text.Json;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -95,4 +101,32 @@ public sealed class PluginHost
             .OrderByDescending(p => p.GetType().GetCustomAttribute<ApplicationStatusProviderAttribute>()?.ApplicationStatusPriority)
             .Select(p => p.GetApplicationStatus(new ActiveProcess { ProcessName = processName, ProcessId = processId }, 0))
             .FirstOrDefault(s => s != null);
+
+    /// <summary>A timeline made by the registered factory, with name=value properties (JSON for arrays and objects).</summary>
+    public Timeline CreateTimeline(string timelineTypeName, IEnumerable<string> properties)
+    {
+        var timeline = Services.GetRequiredService<ITimelineFactory>().Create(timelineTypeName, timelineTypeName);
+        foreach (var property in properties)
+        {
+            var (name, value) = (property[..property.IndexOf('=')], property[(property.IndexOf('=') + 1)..]);
+            timeline.Properties[name] = value.StartsWith('[') || value.StartsWith('{') ? JsonDocument.Parse(value).RootElement.Clone() : value;
+        }
+        return timeline;
+    }
+
+    /// <summary>The day's activities from the timeline's registered day-view loader, or its error.</summary>
+    public (Activity[]? Activities, Exception? Error) Day(Timeline timeline, DateOnly day)
+    {
+        var from = day.ToDateTime(TimeOnly.MinValue) + (TimeSpan)Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDayStartShift();
+        var loaded = new TaskCompletionSource<(Activity[]?, Exception?)>();
+        Services.GetRequiredService<TimelineRegistry>().DayViewLoaders[timeline.SourceTypeName].BeginLoad(
+            new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp }, from, from.AddDays(1),
+            (results, error) => loaded.TrySetResult((results[timeline]?.Activities, error)));
+        return loaded.Task.Result;
+    }
+
+    /// <summary>The activities of the days from..to, from the timeline type's registered activity fetcher.</summary>
+    public IEnumerable<Activity> Activities(Timeline timeline, DateOnly from, DateOnly to) =>
+        Services.GetRequiredService<TimelineRegistry>().ActivityFetchers[timeline.TimelineType.TypeName]
+            .Enumerate(timeline, from.DayNumber, to.DayNumber, "", DefaultNodeBehavior.Include);
 }

@@ -9,6 +9,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// </summary>
     public class ExchangeCalendarTimeline : Timeline
     {
+        public static readonly TimeSpan DefaultUpdateInterval = TimeSpan.FromMinutes(5);
+
         public ExchangeCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName,
             Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {

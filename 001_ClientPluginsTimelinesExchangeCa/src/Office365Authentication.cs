@@ -92,8 +92,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     return;
                 }
 
-                var app = PublicClientApplicationBuilder.Create("13f0ba4a-1608-4265-98b0-ad64ca003253")
-                    .WithRedirectUri("http://localhost").Build();
+                var app = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
+                    .WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
                 app.UserTokenCache.SetBeforeAccess(TokenCacheBeforeAccessNotification);
 
                 AuthenticationResult authResult;

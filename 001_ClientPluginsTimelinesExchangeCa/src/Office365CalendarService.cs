@@ -51,7 +51,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // The two-minute margin renews a token that would otherwise expire between this check
             // and the data call that uses it.
-            if ((globCredentials.ValidUntilUtc - TimeSpan.FromMinutes(2)) < DateTime.UtcNow)
+            if (globCredentials.ValidUntilUtc < DateTime.UtcNow + TimeSpan.FromMinutes(2))
             {
                 // With no serialized token cache there is nothing to renew silently, so a full
                 // sign-in is needed.

@@ -22,7 +22,7 @@ public class AddExchangeCalendarSourceTimelineView : ViewControl, IComponentConn
             return;
         }
         _contentLoaded = true;
-        System.Uri resourceLocater = new System.Uri("/Plugins/Timelines/ExchangeCalendar/Wizard/AddExchangeCalendarSourceTimelineView.xaml", System.UriKind.Relative);
+        System.Uri resourceLocater = new System.Uri("/ClientPlugins.Timelines.ExchangeCalendar;component/src/Wizard/AddExchangeCalendarSourceTimelineView.xaml", System.UriKind.Relative);
         System.Windows.Application.LoadComponent(this, resourceLocater);
     }
     

@@ -1,0 +1,127 @@
+// Stand-in for the calendar services the calendar plug-ins call: the Microsoft Graph calendar
+// endpoints and the Exchange web service (over plain JSON), served on 127.0.0.1 from a JSON data
+// file of accounts. A request without an account's token, or login and password, is refused.
+using System.Net;
+using System.Text;
+using System.Text.Json;
+
+namespace CalendarServer;
+
+public sealed class CalendarServer : IDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpListener listener = new();
+    private readonly Account[] accounts;
+
+    public CalendarServer(string dataFile, int port)
+    {
+        accounts = JsonSerializer.Deserialize<CalendarData>(File.ReadAllText(dataFile), Json)!.Accounts;
+        Url = $"http://127.0.0.1:{port}/";
+        listener.Prefixes.Add(Url);
+        listener.Start();
+        Task.Run(Serve);
+    }
+
+    /// <summary>The address to give the plug-ins in CALENDAR_SERVER_URL.</summary>
+    public string Url { get; }
+
+    public void Dispose() => listener.Close();
+
+    private async Task Serve()
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await listener.GetContextAsync();
+            }
+            catch (Exception) when (!listener.IsListening)
+            {
+                return;
+            }
+            try
+            {
+                var (status, body) = Answer(context.Request);
+                var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, Json));
+                context.Response.StatusCode = (int)status;
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(bytes);
+            }
+            catch (Exception ex)
+            {
+                context.Response.StatusCode = 500;
+                Console.Error.WriteLine(ex);
+            }
+            context.Response.Close();
+        }
+    }
+
+    private (HttpStatusCode, object) Answer(HttpListenerRequest request)
+    {
+        var authorization = request.Headers["Authorization"] ?? "";
+        var path = request.Url!.AbsolutePath;
+        if (path == "/EWS/Exchange.asmx" && request.HttpMethod == "POST")
+        {
+            var login = authorization.StartsWith("Basic ") ? Encoding.UTF8.GetString(Convert.FromBase64String(authorization[6..])) : "";
+            var account = accounts.FirstOrDefault(a => a.Login != null && $"{a.Login}:{a.Password}" == login);
+            if (account == null)
+                return Refused("The login or password is wrong.");
+            var view = JsonSerializer.Deserialize<CalendarView>(request.InputStream, Json)!;
+            return (HttpStatusCode.OK, account.EventsBetween(view.StartDate, view.EndDate).Take(view.MaxEntriesReturned).Select(e => new
+            {
+                ItemId = new { e.Id },
+                e.Subject,
+                e.Location,
+                e.Categories,
+                IsAllDayEvent = e.IsAllDay,
+                Start = account.ToUtc(e.Start),
+                End = account.ToUtc(e.End)
+            }));
+        }
+
+        var bearer = authorization.StartsWith("Bearer ") ? authorization[7..] : null;
+        var tokenAccount = accounts.FirstOrDefault(a => a.Token != null && a.Token == bearer);
+        if (tokenAccount == null)
+            return Refused("The access token is missing or wrong.");
+        return path switch
+        {
+            "/v1.0/me/mailboxSettings/timeZone" => (HttpStatusCode.OK, new { value = tokenAccount.TimeZone }),
+            "/v1.0/me/calendarView" => (HttpStatusCode.OK, new
+            {
+                value = tokenAccount.EventsBetween(
+                    DateTime.Parse(request.QueryString["startDateTime"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal),
+                    DateTime.Parse(request.QueryString["endDateTime"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal)).Select(e => new
+                {
+                    e.Id,
+                    e.Subject,
+                    Location = new { DisplayName = e.Location },
+                    e.Categories,
+                    e.IsAllDay,
+                    Start = new { DateTime = e.Start, tokenAccount.TimeZone },
+                    End = new { DateTime = e.End, tokenAccount.TimeZone }
+                })
+            }),
+            _ => (HttpStatusCode.NotFound, new { error = new { message = $"No endpoint {path}" } })
+        };
+    }
+
+    private static (HttpStatusCode, object) Refused(string message) => (HttpStatusCode.Unauthorized, new { error = new { code = "Unauthorized", message } });
+
+    private sealed record CalendarData(Account[] Accounts);
+
+    private sealed record CalendarView(DateTime StartDate, DateTime EndDate, int MaxEntriesReturned);
+
+    /// <summary>A mailbox: its token, or its login and password, its time zone and its events.</summary>
+    private sealed record Account(string? Token, string? Login, string? Password, string TimeZone, Event[] Events)
+    {
+        public DateTime ToUtc(DateTime time) => TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), TimeZoneInfo.FindSystemTimeZoneById(TimeZone));
+
+        /// <summary>The events that overlap the range, given in UTC.</summary>
+        public IEnumerable<Event> EventsBetween(DateTime fromUtc, DateTime toUtc)
+            => Events.Where(e => ToUtc(e.End) > fromUtc.ToUniversalTime() && ToUtc(e.Start) < toUtc.ToUniversalTime());
+    }
+
+    /// <summary>An event, its times in its mailbox's time zone.</summary>
+    private sealed record Event(string Id, string Subject, string? Location, string[]? Categories, bool IsAllDay, DateTime Start, DateTime End);
+}
