@@ -7,13 +7,14 @@ static class CalendarServerFixture
 {
     public const string Office365Token = "office365-token";
     public const string RenewedToken = "renewed-token";
+    public const string GoogleToken = "google-token";
     public static readonly TimeZoneInfo MailboxTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
 
     private static readonly Lazy<CalendarServer.CalendarServer> Server = new(() =>
     {
         var dataFile = Path.Combine(TestSupport.NewFolder(), "data.json");
-        object Event(string id, string subject, string? location, string[]? categories, string start, string end, bool isAllDay = false)
-            => new { id, subject, location, categories, isAllDay, start, end };
+        object Event(string id, string subject, string? location, string[]? categories, string start, string end, bool isAllDay = false, string? calendarId = null)
+            => new { id, subject, location, categories, isAllDay, start, end, calendarId };
         var office365Events = new[]
         {
             Event("o1", "Standup", "Room 4", ["Work", "Team"], "2026-12-14T09:00:00", "2026-12-14T09:30:00"),
@@ -37,6 +38,22 @@ static class CalendarServerFixture
                         Event("e1", "Budget", "Room 2", ["Finance"], "2026-12-14T10:00:00", "2026-12-14T11:00:00"),
                         Event("e2", "Night shift", null, null, "2026-12-13T22:00:00", "2026-12-14T02:00:00"),
                         Event("e3", "Offsite", null, null, "2026-12-14T00:00:00", "2026-12-15T00:00:00", true)
+                    }
+                },
+                new
+                {
+                    token = GoogleToken, timeZone = TimeZoneInfo.Local.Id,
+                    calendars = new[] { ("work", "1"), ("home", "2"), ("holidays", "3") }.Select(c => new { id = c.Item1, summary = c.Item1.ToUpper(), colorId = c.Item2 }),
+                    colors = new Dictionary<string, object> { ["1"] = new { background = "#ac725e", foreground = "#1d1d1d" }, ["2"] = new { background = "#d06b64", foreground = "#1d1d1d" }, ["3"] = new { background = "#f83a22", foreground = "#1d1d1d" } },
+                    events = new[]
+                    {
+                        Event("g1", "Review", "Room 3", null, "2026-12-14T13:00:00", "2026-12-14T14:00:00", calendarId: "work"),
+                        Event("g2", "Early", null, null, "2026-12-13T23:00:00", "2026-12-14T01:00:00", calendarId: "work"),
+                        Event("g3", "Across", null, null, "2026-12-13T22:00:00", "2026-12-15T02:00:00", calendarId: "work"),
+                        Event("g4", "Dentist", null, null, "2026-12-14T17:00:00", "2026-12-14T18:00:00", calendarId: "home"),
+                        Event("g5", "Birthday", null, null, "2026-12-14T00:00:00", "2026-12-15T00:00:00", true, "home"),
+                        Event("g6", "Planning", null, null, "2026-12-16T09:00:00", "2026-12-16T10:00:00", calendarId: "home"),
+                        Event("g7", "Feast", null, null, "2026-12-14T00:00:00", "2026-12-15T00:00:00", true, "holidays")
                     }
                 }
             }

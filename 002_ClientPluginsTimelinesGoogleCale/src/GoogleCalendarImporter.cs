@@ -2,14 +2,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     using System;
     using System.Linq;
-    using Oblatix.ManicTime.Common;
-    using Oblatix.ManicTime.Plugins;
-    using Oblatix.ManicTime.Plugins.Activities;
-    using Oblatix.ManicTime.Plugins.Groups;
-    using Oblatix.ManicTime.Shared.AppSettings;
-    using Oblatix.ManicTime.Shared.DayStartShifting;
-    using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
-    using Oblatix.ManicTime.Shared.Time;
+    using Finkit.ManicTime.Common;
+    using Finkit.ManicTime.Plugins;
+    using Finkit.ManicTime.Plugins.Activities;
+    using Finkit.ManicTime.Plugins.Groups;
+    using Finkit.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared.DayStartShifting;
+    using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+    using Finkit.ManicTime.Shared.Time;
 
     /// <summary>
     /// Turns the events of the chosen calendars into activities, with one group per calendar, all

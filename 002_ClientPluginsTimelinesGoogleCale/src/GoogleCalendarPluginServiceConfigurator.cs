@@ -1,6 +1,6 @@
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
-    using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+    using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
     using ManicTime;
     using Microsoft.Extensions.DependencyInjection;
 
@@ -23,6 +23,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarImporter>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
+            services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

@@ -14,7 +14,7 @@ public class GoogleCalendarTimeline(TimelineType timelineType, string typeName, 
     public int GroupColor
     {
         get => GetPropertyValueOrDefault<int>(StringTable.Lookup(38406));
-        set => Properties[StringTable.Lookup(38106)] = value;
+        set => Properties[StringTable.Lookup(38406)] = value;
     }
 
     /// <summary>
@@ -23,6 +23,6 @@ public class GoogleCalendarTimeline(TimelineType timelineType, string typeName, 
     public string[]? CalendarsToShow
     {
         get => GetPropertyValueOrDefault<string[]>(StringTable.Lookup(38112));
-        set => Properties[StringTable.Lookup(38019)] = value;
+        set => Properties[StringTable.Lookup(38112)] = value;
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the calendar services the calendar plug-ins call: the Microsoft Graph calendar
-// endpoints and the Exchange web service (over plain JSON), served on 127.0.0.1 from a JSON data
+// endpoints, the Exchange web service (over plain JSON) and the Google Calendar API, served on 127.0.0.1 from a JSON data
 // file of accounts. A request without an account's token, or login and password, is refused.
 using System.Net;
 using System.Text;
@@ -84,6 +84,8 @@ public sealed class CalendarServer : IDisposable
         var tokenAccount = accounts.FirstOrDefault(a => a.Token != null && a.Token == bearer);
         if (tokenAccount == null)
             return Refused("The access token is missing or wrong.");
+        if (path.StartsWith("/calendar/v3/"))
+            return AnswerGoogle(tokenAccount, path["/calendar/v3/".Length..], request);
         return path switch
         {
             "/v1.0/me/mailboxSettings/timeZone" => (HttpStatusCode.OK, new { value = tokenAccount.TimeZone }),
@@ -106,14 +108,41 @@ public sealed class CalendarServer : IDisposable
         };
     }
 
+    private static (HttpStatusCode, object) AnswerGoogle(Account account, string path, HttpListenerRequest request)
+    {
+        var colors = account.Colors ?? new Dictionary<string, ColorDefinition>();
+        if (path == "users/me/calendarList")
+            return (HttpStatusCode.OK, new { items = (account.Calendars ?? []).Select(c => new { c.Id, c.Summary, c.Description, c.ColorId, BackgroundColor = colors.GetValueOrDefault(c.ColorId)?.Background }) });
+        if (path == "colors")
+            return (HttpStatusCode.OK, new { calendar = colors, @event = new { } });
+        var calendarId = path.StartsWith("calendars/") && path.EndsWith("/events") ? Uri.UnescapeDataString(path[10..^7]) : null;
+        if (calendarId == null || account.Calendars?.Any(c => c.Id == calendarId) != true)
+            return (HttpStatusCode.NotFound, new { error = new { message = $"No endpoint {path}" } });
+        var timeZone = TimeZoneInfo.FindSystemTimeZoneById(account.TimeZone);
+        object Time(DateTime time, bool isAllDay) => isAllDay
+            ? new { date = time.ToString("yyyy-MM-dd") }
+            : new { dateTime = new DateTimeOffset(time, timeZone.GetUtcOffset(time)) };
+        return (HttpStatusCode.OK, new
+        {
+            items = account.EventsBetween(DateTime.Parse(request.QueryString["timeMin"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal),
+                    DateTime.Parse(request.QueryString["timeMax"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal))
+                .Where(e => e.CalendarId == calendarId)
+                .Select(e => new { e.Id, Summary = e.Subject, e.Location, e.Description, Start = Time(e.Start, e.IsAllDay), End = Time(e.End, e.IsAllDay) })
+        });
+    }
+
     private static (HttpStatusCode, object) Refused(string message) => (HttpStatusCode.Unauthorized, new { error = new { code = "Unauthorized", message } });
 
     private sealed record CalendarData(Account[] Accounts);
 
     private sealed record CalendarView(DateTime StartDate, DateTime EndDate, int MaxEntriesReturned);
 
-    /// <summary>A mailbox: its token, or its login and password, its time zone and its events.</summary>
-    private sealed record Account(string? Token, string? Login, string? Password, string TimeZone, Event[] Events)
+    /// <summary>
+    /// A mailbox: its token, or its login and password, its time zone, its events and, for Google,
+    /// its calendars and their colour table.
+    /// </summary>
+    private sealed record Account(string? Token, string? Login, string? Password, string TimeZone, Event[] Events,
+        Calendar[]? Calendars, Dictionary<string, ColorDefinition>? Colors)
     {
         public DateTime ToUtc(DateTime time) => TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), TimeZoneInfo.FindSystemTimeZoneById(TimeZone));
 
@@ -123,5 +152,10 @@ public sealed class CalendarServer : IDisposable
     }
 
     /// <summary>An event, its times in its mailbox's time zone.</summary>
-    private sealed record Event(string Id, string Subject, string? Location, string[]? Categories, bool IsAllDay, DateTime Start, DateTime End);
+    private sealed record Event(string Id, string Subject, string? Location, string[]? Categories, bool IsAllDay, DateTime Start, DateTime End,
+        string? CalendarId, string? Description);
+
+    private sealed record Calendar(string Id, string Summary, string? Description, string ColorId);
+
+    private sealed record ColorDefinition(string Background, string Foreground);
 }

@@ -114,3 +114,11 @@ namespace Finkit.ManicTime.Shared.Extensions
     {
     }
 }
+
+namespace Finkit.ManicTime.Shared.Exceptions
+{
+    /// <summary>The host's exception helpers; the plug-ins call none of them.</summary>
+    public static class SharedExceptions
+    {
+    }
+}

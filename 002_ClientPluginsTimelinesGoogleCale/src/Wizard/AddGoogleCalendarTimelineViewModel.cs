@@ -154,7 +154,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             base.OnViewLoaded(isReloaded);
             if (State.EditedTimeline != null)
             {
-                this.Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[TranslationKeys.wizardGoogleCalendarName] :State.EditedTimeline.DisplayName;
+                this.Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[TranslationKeys.WizardGoogleCalendarName] :State.EditedTimeline.DisplayName;
                 await LoadCalendarListAsync();
             }
             // Authorization is offered only for a new timeline; an edited one reuses the
@@ -255,8 +255,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             else if (connectionHandlingInstance != null)
             {
-                timeline = (GoogleCalendarTimeline) timelineFactory.Create(TimelineTypeNames.GoogleCalendar, TimelineSourceTypeNames.GoogleCalendar);
-                timeline.SourceTypeName = TimelineTypeNames.GoogleCalendar;
+                timeline = (GoogleCalendarTimeline) timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
+                timeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
                 // Empty because calendars are addressed by TimelineKey rather than an address.
                 timeline.SourceAddress = "";
                 timeline.TimelineKey = instanceGuid;
