@@ -281,7 +281,7 @@ public static class OutlookCalendarImporter
     /// </summary>
     private static void FillCalendarsIntoList(List<OutlookCalendarFolder> outlookCalendarFoldersList, string parentFolder, dynamic folders, int level)
     {
-        var objMAPIFolder = folders.iterator();
+        var objMAPIFolder = folders.GetFirst();
         while (objMAPIFolder != null)
         {
             // A folder that fails to read is logged and skipped, and the walk continues with the
@@ -316,8 +316,8 @@ public static class OutlookCalendarImporter
             {
                 Marshal.ReleaseComObject(objMAPIFolder);
                 // Advancing in finally ensures the loop still moves on after a folder fails; the
-                // loop ends when the iterator returns null.
-                objMAPIFolder = folders.iterator();
+                // loop ends when GetNext returns null.
+                objMAPIFolder = folders.GetNext();
             }
         }
     }

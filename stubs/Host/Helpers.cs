@@ -60,6 +60,8 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         private readonly TimeSpan shift = shift;
 
         public static explicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.shift;
+
+        public static implicit operator DayStartShift(TimeSpan shift) => new(shift);
     }
 
     public static class DayStartShiftAppSettingsExtensions
