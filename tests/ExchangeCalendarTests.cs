@@ -56,7 +56,7 @@ public class ExchangeCalendarTests
 
         var names = host.Activities(timeline, Day, Day.AddDays(2)).Select(a => a.DisplayName).ToList();
 
-        Assert.Contains("Standup (Room 4) [Work, Team]", names);
+        Assert.Contains("Late review", names);
         Assert.Contains("Planning (Room 1)", names);
         Assert.DoesNotContain("Earlier", names);
     }
