@@ -14,7 +14,6 @@ public class ExchangeServicePortTypeClient(Binding binding, EndpointAddress remo
 {
     private static readonly HttpClient Http = new();
 
-    public Binding Binding { get; } = binding;
     public ClientCredentials ClientCredentials { get; } = new();
 
     /// <summary>The endpoint's address, or the CALENDAR_SERVER_URL setting's server when it is set.</summary>
@@ -46,7 +45,6 @@ public class ExchangeServicePortTypeClient(Binding binding, EndpointAddress remo
 public class FindItemRequest(object? exchangeImpersonation, object? serializedSecurityContext, object? mailboxCulture,
     object? requestServerVersion, DateTimePrecisionType dateTimePrecision, object? timeZoneContext, FindItemType findItem)
 {
-    public DateTimePrecisionType DateTimePrecision { get; } = dateTimePrecision;
     public FindItemType FindItem { get; } = findItem;
 }
 
