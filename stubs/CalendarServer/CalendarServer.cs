@@ -92,8 +92,8 @@ public sealed class CalendarServer : IDisposable
             "/v1.0/me/calendarView" => (HttpStatusCode.OK, new
             {
                 value = tokenAccount.EventsBetween(
-                    DateTime.Parse(request.QueryString["startDateTime"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal),
-                    DateTime.Parse(request.QueryString["endDateTime"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal)).Select(e => new
+                    Utc(request.QueryString["startDateTime"]!),
+                    Utc(request.QueryString["endDateTime"]!)).Select(e => new
                 {
                     e.Id,
                     e.Subject,
@@ -124,12 +124,15 @@ public sealed class CalendarServer : IDisposable
             : new { dateTime = new DateTimeOffset(time, timeZone.GetUtcOffset(time)) };
         return (HttpStatusCode.OK, new
         {
-            items = account.EventsBetween(DateTime.Parse(request.QueryString["timeMin"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal),
-                    DateTime.Parse(request.QueryString["timeMax"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal))
+            items = account.EventsBetween(Utc(request.QueryString["timeMin"]!),
+                    Utc(request.QueryString["timeMax"]!))
                 .Where(e => e.CalendarId == calendarId)
                 .Select(e => new { e.Id, Summary = e.Subject, e.Location, e.Description, Start = Time(e.Start, e.IsAllDay), End = Time(e.End, e.IsAllDay) })
         });
     }
+
+    /// <summary>A query's time (RFC 3339) in UTC.</summary>
+    private static DateTime Utc(string time) => DateTime.Parse(time, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
 
     private static (HttpStatusCode, object) Refused(string message) => (HttpStatusCode.Unauthorized, new { error = new { code = "Unauthorized", message } });
 
