@@ -37,7 +37,9 @@ static class CalendarServerFixture
                     {
                         Event("e1", "Budget", "Room 2", ["Finance"], "2026-12-14T10:00:00", "2026-12-14T11:00:00"),
                         Event("e2", "Night shift", null, null, "2026-12-13T22:00:00", "2026-12-14T02:00:00"),
-                        Event("e3", "Offsite", null, null, "2026-12-14T00:00:00", "2026-12-15T00:00:00", true)
+                        Event("e3", "Offsite", null, null, "2026-12-14T00:00:00", "2026-12-15T00:00:00", true),
+                        Event("e4", "Day before", null, null, "2026-12-13T10:00:00", "2026-12-13T11:00:00"),
+                        Event("e5", "Day after", null, null, "2026-12-15T10:00:00", "2026-12-15T11:00:00")
                     }
                 },
                 new

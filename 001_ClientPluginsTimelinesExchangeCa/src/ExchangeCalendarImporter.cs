@@ -153,6 +153,10 @@ public static class ExchangeCalendarImporter
                 if (DayStartShiftAppSettingsExtensions.GetShiftedTime(from, dayStartShift) != item.Start.ToLocalTime())
                     continue;
             }
+            // Timed items of the widened fetch that lie outside from..to are dropped, as the clamp
+            // below would turn them into activities that end before they start.
+            else if (item.End.ToLocalTime() <= from || item.Start.ToLocalTime() >= to)
+                continue;
 
             var activity = getNewActivity();
             activity.SourceId = item.ItemId.Id;

@@ -111,15 +111,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
             catch (Exception exception)
             {
-                // Only a UI-required failure triggers interactive sign-in; other errors are logged
-                // and the stored credentials stay unchanged.
+                // Only a UI-required failure triggers interactive sign-in; other errors reach the
+                // caller, so no stale credentials are saved or used.
                 if (exception is MsalUiRequiredException)
                 {
                     await AuthenticateAsync(cancellationToken).ConfigureAwait(false);
                 }
                 else
                 {
-                    ApplicationLog.WriteError(exception);
+                    throw;
                 }
             }
         }

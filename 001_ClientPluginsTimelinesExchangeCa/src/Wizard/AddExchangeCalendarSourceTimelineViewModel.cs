@@ -223,11 +223,13 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
     protected override void OnCancel()
     {
         // Cancelling only does something while a connection test is running (cts is set);
-        // otherwise this override neither cancels nor closes.
-        if (cts != null)
+        // otherwise this override neither cancels nor closes. The source is taken once, as the
+        // test's finally block may clear cts at any moment.
+        var source = Interlocked.Exchange(ref cts, null);
+        if (source != null)
         {
-            cts.Cancel();
-            cts.Dispose();
+            source.Cancel();
+            source.Dispose();
             OnCloseRequested(MessageButtons.Cancel);
         }
     }
