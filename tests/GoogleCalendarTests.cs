@@ -40,6 +40,7 @@ public class GoogleCalendarTests
         Assert.Equal(new[]
         {
             (day, day.AddHours(1), "Early", "WORK", 0xAC725E, true),
+            (day, day.AddDays(1), "Across", "WORK", 0xAC725E, true),
             (day.AddHours(13), day.AddHours(14), "Review (Room 3)", "WORK", 0xAC725E, true),
             (day.AddHours(17), day.AddHours(18), "Dentist", "HOME", 0xD06B64, true),
             (day, day.AddDays(1), "Birthday", "HOME", 0xD06B64, true)

@@ -46,15 +46,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         if (!a.IsAllDay)
                         {
                             var eventStartTime = a.StartTime;
-                            // A timed event is kept if it starts after the shifted start of the
-                            // range or ends before the shifted start of the last day.
-                            if (DateTimeHelper.FromUnshiftedDateTime(eventStartTime.DateTime) > from.AsStartDate(dayStartShift))
+                            // A timed event is kept if it overlaps the range: it starts before the
+                            // shifted start of the last day and ends after the shifted start of the range.
+                            if (DateTimeHelper.FromUnshiftedDateTime(eventStartTime.DateTime) >= to.AsStartDate(dayStartShift))
                             {
-                                return true;
+                                return false;
                             }
 
                             var eventEndTime = a.EndTime;
-                            return DateTimeHelper.FromUnshiftedDateTime(eventEndTime.DateTime) < to.AsStartDate(dayStartShift);
+                            return DateTimeHelper.FromUnshiftedDateTime(eventEndTime.DateTime) > from.AsStartDate(dayStartShift);
                         }
 
                         // All-day events are always kept and stretched over the whole range below.

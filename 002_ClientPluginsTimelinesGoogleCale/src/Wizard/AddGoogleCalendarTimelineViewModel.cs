@@ -155,7 +155,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (State.EditedTimeline != null)
             {
                 this.Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[TranslationKeys.WizardGoogleCalendarName] :State.EditedTimeline.DisplayName;
-                await LoadCalendarListAsync();
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception e)
+                {
+                    this.Error = e;
+                }
             }
             // Authorization is offered only for a new timeline; an edited one reuses the
             // credentials stored under its TimelineKey.
@@ -194,11 +201,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             
            
-            // The calendar list is loaded even when authorization failed or was cancelled; any
-            // failure there also ends up in Error.
+            // The calendar list is loaded only when authorization gave a credential, as loading it
+            // without one starts the sign-in again; any failure there also ends up in Error.
             try
             {
-                await LoadCalendarListAsync();
+                if (connectionHandlingInstance != null)
+                    await LoadCalendarListAsync();
             }
             catch (Exception e)
             {
