@@ -228,6 +228,8 @@ public static class OutlookCalendarImporter
                     outlookAppointment = itemsFiltered.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, itemsFiltered, null);
                 }
 
+                Marshal.ReleaseComObject(itemsFiltered);
+
                 Marshal.ReleaseComObject(items);
 
                 Marshal.ReleaseComObject(folder);
