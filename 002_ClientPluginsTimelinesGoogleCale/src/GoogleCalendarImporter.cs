@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             var eventStartTime = a.StartTime;
                             // A timed event is kept if it overlaps the range: it starts before the
-                            // shifted start of the last day and ends after the shifted start of the range.
+                            // shifted end of the range and ends after its shifted start.
                             if (DateTimeHelper.FromUnshiftedDateTime(eventStartTime.DateTime) >= to.AsStartDate(dayStartShift))
                             {
                                 return false;

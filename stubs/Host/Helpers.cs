@@ -73,8 +73,8 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         /// <summary>The time on the shifted day's clock, where the day starts at midnight.</summary>
         public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
 
-        /// <summary>The date of the shifted day that the time falls on.</summary>
-        public static DateTime AsStartDate(this DateTime time, DayStartShift dayStartShift) => (time - (TimeSpan)dayStartShift).Date;
+        /// <summary>The shifted start of the day that the time falls on.</summary>
+        public static DateTime AsStartDate(this DateTime time, DayStartShift dayStartShift) => (time - (TimeSpan)dayStartShift).Date + (TimeSpan)dayStartShift;
     }
 
     public static class DateTimeHelper
