@@ -16,21 +16,21 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 {
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Credentials _office365Credentials;
-    private readonly Office365CalendarService _office365CalenderService;
-    private readonly IPE _iIpe;
+    private readonly Office365CalendarService _office365CalendarService;
+    private readonly IPE _passwordProtection;
     private readonly GlobalAppSettings _globalAppSettings;
 
     public ExchangeCalendarActivityFetcher(
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE passwordProtection,
         GlobalAppSettings globalAppSettings)
     {
         _timelineEntityFactory = timelineEntityFactory;
         _office365Credentials = credentials;
-        _office365CalenderService = office365CalenderService;
-        _iIpe = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _passwordProtection = passwordProtection;
         _globalAppSettings = globalAppSettings;
     }
 
@@ -40,10 +40,10 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         // The query and default node behavior arguments are not used; every event in the range is
         // returned.
         var schedule = ExchangeCalendarDayViewLoader.LoadCalendarDay(
-            _office365CalenderService,
+            _office365CalendarService,
             _office365Credentials,
             timeline,
-            _timelineEntityFactory, _iIpe, _globalAppSettings, startDate,
+            _timelineEntityFactory, _passwordProtection, _globalAppSettings, startDate,
             endDate);
 
         // Events come back ordered by end time; OrderBy is stable, so events ending together keep

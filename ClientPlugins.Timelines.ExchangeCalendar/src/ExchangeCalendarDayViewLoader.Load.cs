@@ -12,11 +12,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public partial class ExchangeCalendarDayViewLoader
 {
     /// <summary>The events of the days startDay to endDay, from the first day's shifted start to the last day's shifted end.</summary>
-    public static Activity[] LoadCalendarDay(Office365CalendarService office365CalenderService, Office365Credentials credentials,
-        Timeline timeline, ITimelineEntityFactory timelineEntityFactory, IPE iIpe, GlobalAppSettings globalAppSettings, int startDay, int endDay)
+    public static Activity[] LoadCalendarDay(Office365CalendarService office365CalendarService, Office365Credentials credentials,
+        Timeline timeline, ITimelineEntityFactory timelineEntityFactory, IPE passwordProtection, GlobalAppSettings globalAppSettings, int startDay, int endDay)
     {
         var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
-        return LoadCalendarDay(office365CalenderService, credentials, timeline, timelineEntityFactory, iIpe, globalAppSettings,
+        return LoadCalendarDay(office365CalendarService, credentials, timeline, timelineEntityFactory, passwordProtection, globalAppSettings,
             startDay.AsStartDateTime(dayStartShift), endDay.AsEndDateTime(dayStartShift));
     }
 
@@ -24,8 +24,8 @@ public partial class ExchangeCalendarDayViewLoader
     /// The events from..to of the timeline; a timeline that holds an access token first puts its
     /// stored sign-in into the shared credentials, as the wizard does.
     /// </summary>
-    public static Activity[] LoadCalendarDay(Office365CalendarService office365CalenderService, Office365Credentials credentials,
-        Timeline timeline, ITimelineEntityFactory timelineEntityFactory, IPE iIpe, GlobalAppSettings globalAppSettings, DateTime from, DateTime to)
+    public static Activity[] LoadCalendarDay(Office365CalendarService office365CalendarService, Office365Credentials credentials,
+        Timeline timeline, ITimelineEntityFactory timelineEntityFactory, IPE passwordProtection, GlobalAppSettings globalAppSettings, DateTime from, DateTime to)
     {
         var calendarTimeline = (ExchangeCalendarTimeline)timeline;
         if (calendarTimeline.AccessToken != null)
@@ -34,7 +34,7 @@ public partial class ExchangeCalendarDayViewLoader
         return ExchangeCalendarImporter.GetEvents(calendarTimeline,
             () => timelineEntityFactory.Create<Group>(timeline),
             () => timelineEntityFactory.Create<Activity>(timeline),
-            from, to, office365CalenderService, iIpe.Decrypt,
+            from, to, office365CalendarService, passwordProtection.Decrypt,
             (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift());
     }
 }

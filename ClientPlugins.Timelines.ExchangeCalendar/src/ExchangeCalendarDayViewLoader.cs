@@ -13,21 +13,21 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Credentials _office365Credentials;
-    private readonly Office365CalendarService _office365CalenderService;
-    private readonly IPE _iIpe;
+    private readonly Office365CalendarService _office365CalendarService;
+    private readonly IPE _passwordProtection;
     private readonly GlobalAppSettings _globalAppSettings;
 
     public ExchangeCalendarDayViewLoader(
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE passwordProtection,
         GlobalAppSettings globalAppSettings)
     {
         _timelineEntityFactory = timelineEntityFactory;
         _office365Credentials = credentials;
-        _office365CalenderService = office365CalenderService;
-        _iIpe = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _passwordProtection = passwordProtection;
         _globalAppSettings = globalAppSettings;
     }
 
@@ -44,21 +44,17 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
         {
             try
             {
-                // The chained identity selects leave the keys unchanged; only the ToList copy
-                // matters.
-                var timelines = timelinesWithTimestamps.Keys.
-                    Select(a => a).Select(a => a).
-                    Select(a => a).ToList();
+                var timelines = timelinesWithTimestamps.Keys.ToList();
 
                 // Timelines load one after another, so a failure in any of them discards the
                 // results already loaded.
                 var dayViewLoadResult = timelines.ToDictionary(a => a, timeline =>
                 {
                     var schedule = LoadCalendarDay(
-                        _office365CalenderService,
+                        _office365CalendarService,
                         _office365Credentials,
                         timeline,
-                        _timelineEntityFactory, _iIpe, _globalAppSettings, fromLocalTime,
+                        _timelineEntityFactory, _passwordProtection, _globalAppSettings, fromLocalTime,
                         toLocalTime);
 
                     // Calendar events produce no folders, so the folder list is always empty.

@@ -23,7 +23,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
@@ -51,9 +51,9 @@ public static class ExchangeCalendarImporter
         {
             // Blocks on the async calls with .Result, so this method must not run on a thread
             // whose synchronization context those tasks need to resume on.
-            var calendarItems = office365CalenderService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
+            var calendarItems = office365CalendarService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
 
-            var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return GetEvents(getNewActivity, getNewGroup, calendarItems, from, to, dayStartShift, timezoneSetting);
         }
@@ -87,7 +87,7 @@ public static class ExchangeCalendarImporter
             // items too.
             if (item.IsAllDay)
             {
-                if (DayStartShiftAppSettingsExtensions.GetShiftedTime(from, dayStartShift) != item.Start.DateTime)
+                if (from.GetShiftedTime(dayStartShift) != item.Start.DateTime)
                     continue;
             }
 
@@ -150,7 +150,7 @@ public static class ExchangeCalendarImporter
             {
                 // Same all-day filter as the Office 365 overload, but compared against the item
                 // start converted to local time.
-                if (DayStartShiftAppSettingsExtensions.GetShiftedTime(from, dayStartShift) != item.Start.ToLocalTime())
+                if (from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime())
                     continue;
             }
             // Timed items of the widened fetch that lie outside from..to are dropped, as the clamp

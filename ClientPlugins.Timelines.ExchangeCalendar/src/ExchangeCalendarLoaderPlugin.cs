@@ -39,11 +39,7 @@ public class ExchangeCalendarPlugin
         ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher
     )
     {
-        // Declared before assignment so the factory lambda below captures the variable holding the
-        // registered instance.
-        TimelineType calendarTimelineType = null!;
-
-        calendarTimelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(NAME_TRANSLATION_KEY))
+        var calendarTimelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(NAME_TRANSLATION_KEY))
             .WithAllowMultipleInstances(true);
         timelineTypeRegistry.RegisterTimeline(calendarTimelineType);
 

@@ -96,7 +96,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     .WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
                 app.UserTokenCache.SetBeforeAccess(TokenCacheBeforeAccessNotification);
 
-                AuthenticationResult authResult;
                 var accounts = await app.GetAccountsAsync().ConfigureAwait(false);
 
                 // Attached only after the accounts are read, so just the token request can update
@@ -105,7 +104,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 // With an empty cache there is no account, which MSAL reports as
                 // MsalUiRequiredException and the catch turns into interactive sign-in.
-                authResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
+                var authResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 
                 _globalCredentials.SetGlobalCredentials(authResult, _tokenCache, TokenCacheKey);
             }

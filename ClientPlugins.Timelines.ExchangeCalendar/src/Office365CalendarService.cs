@@ -9,23 +9,23 @@ using ManicTime.Office365Calendar;
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     /// <summary>
-    /// Reads calendar data with the shared globCredentials, renewing the sign-in first whenever it
+    /// Reads calendar data with the shared credentials, renewing the sign-in first whenever it
     /// is within two minutes of expiry.
     /// </summary>
     public class Office365CalendarService
     {
         private readonly Office365Authentication authentication;
-        private readonly Office365Credentials globCredentials;
+        private readonly Office365Credentials globalCredentials;
         private readonly TimelinesMessageClient timelinesMessageClient;
         private readonly DataAccessApi dataAccessApi;
 
         public Office365CalendarService(
-            Office365Credentials globCredentials,
+            Office365Credentials globalCredentials,
             Office365Authentication authentication,
             TimelinesMessageClient timelinesMessageClient,
             DataAccessApi dataAccessApi)
         {
-            this.globCredentials = globCredentials;
+            this.globalCredentials = globalCredentials;
             this.authentication = authentication;
             this.timelinesMessageClient = timelinesMessageClient;
             this.dataAccessApi = dataAccessApi;
@@ -38,24 +38,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await ValidateOrAuthenticateCurrentSession(timeline).ConfigureAwait(false);
             // Reads AccessToken only after the check, so a renewed token is used.
-            return await dataAccessApi.GetCalendarItems(globCredentials.AccessToken, from, to).ConfigureAwait(false);
+            return await dataAccessApi.GetCalendarItems(globalCredentials.AccessToken, from, to).ConfigureAwait(false);
         }
 
         public async Task<ManicTime.Office365Calendar.Models.Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
             await ValidateOrAuthenticateCurrentSession(timeline).ConfigureAwait(false);
-            return await dataAccessApi.GetCalendarTimeZoneSetting(globCredentials.AccessToken).ConfigureAwait(false);
+            return await dataAccessApi.GetCalendarTimeZoneSetting(globalCredentials.AccessToken).ConfigureAwait(false);
         }
 
         private async Task ValidateOrAuthenticateCurrentSession(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)
         {
             // The two-minute margin renews a token that would otherwise expire between this check
             // and the data call that uses it.
-            if (globCredentials.ValidUntilUtc < DateTime.UtcNow + TimeSpan.FromMinutes(2))
+            if (globalCredentials.ValidUntilUtc < DateTime.UtcNow + TimeSpan.FromMinutes(2))
             {
                 // With no serialized token cache there is nothing to renew silently, so a full
                 // sign-in is needed.
-                if (globCredentials.SerializedTokenCache == null)
+                if (globalCredentials.SerializedTokenCache == null)
                 {
                     await authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
                 }
@@ -65,7 +65,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
 
                 // Credentials are written to a timeline only after a renewal; callers passing null
-                // keep the new credentials only in globCredentials.
+                // keep the new credentials only in globalCredentials.
                 if (timeline != null)
                 {
                     SaveStateToTimeline(timeline);
@@ -75,11 +75,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void SaveStateToTimeline(ExchangeCalendarTimeline timeline)
         {
-            timeline.AccessToken = globCredentials.AccessToken;
-            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(globCredentials.ValidUntilUtc);
+            timeline.AccessToken = globalCredentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(globalCredentials.ValidUntilUtc);
             // The token cache is stored on the timeline as one int per element.
-            timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(value => (int)value).ToArray();
-            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
+            timeline.SerializedTokenCache = globalCredentials.SerializedTokenCache.Select(value => (int)value).ToArray();
+            timeline.SerializedTokenCacheFormat = globalCredentials.SerializedTokenCacheFormat;
             // Blocks on the save and keeps the returned timestamp, so the timeline's timestamp
             // matches what was saved.
             timeline.Timestamp = timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result.Timestamp;

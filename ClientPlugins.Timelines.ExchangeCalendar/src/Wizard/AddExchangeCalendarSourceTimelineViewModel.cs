@@ -26,8 +26,8 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
     private readonly ITimelineEntityFactory timelineEntityFactory;
     private readonly Office365Authentication authentication;
     private readonly Office365Credentials credentials;
-    private readonly Office365CalendarService office365CalenderService;
-    private readonly IPE iIpe;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE passwordProtection;
     private readonly GlobalAppSettings globalAppSettings;
     private bool login;
     private string updateInterval;
@@ -43,16 +43,16 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
         Office365Authentication authentication,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE passwordProtection,
         GlobalAppSettings globalAppSettings)
     {
         this.timelineFactory = timelineFactory;
         this.timelineEntityFactory = timelineEntityFactory;
         this.credentials = credentials;
         this.authentication = authentication;
-        this.office365CalenderService = office365CalenderService;
-        this.iIpe = iIpe;
+        this.office365CalendarService = office365CalendarService;
+        this.passwordProtection = passwordProtection;
         this.globalAppSettings = globalAppSettings;
 
         Name = Translation.Current["AddExchangeCalendarTimeline"];
@@ -168,11 +168,10 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         // saves; the returned task completes off the UI thread.
         return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
         {
-            int interval;
             // An empty or non-integer interval is replaced with the default seconds before saving,
             // so the save step never sees unparsable text; e.g. "abc" becomes the default's
             // TotalSeconds.
-            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out interval))
+            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
             {
                 UpdateInterval = $"{ExchangeCalendarTimeline.DefaultUpdateInterval.TotalSeconds}";
             }
@@ -256,7 +255,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
             // Reads only today's calendar (start and end are both today's date) as a probe; the
             // items are discarded, and reaching the next line means the token works against the
             // mailbox.
-            _ = await office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
+            _ = await office365CalendarService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
 
             IsAuthSuccess = true;
         }
