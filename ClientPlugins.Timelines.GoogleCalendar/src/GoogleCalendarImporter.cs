@@ -31,21 +31,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // Blocks on the async fetch with .Result, so this call waits until every calendar has
             // been returned.
             return this.googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result
-                .SelectMany(a =>
+                .SelectMany(calendar =>
                 {
                     Group group = createGroup();
-                    group.Color = a.Color;
-                    group.DisplayName = a.Title;
+                    group.Color = calendar.Color;
+                    group.DisplayName = calendar.Title;
                     group.DisplayKey = group.DisplayName;
                     // Read for each calendar so the filter below compares the range bounds against
                     // day starts that use the current shift setting.
                     DayStartShift dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
-                    ((TimelineEntity)group).SourceId = a.Id;
-                    return a.CalendarEvents.Where(a =>
+                    group.SourceId = calendar.Id;
+                    return calendar.CalendarEvents.Where(calendarEvent =>
                     {
-                        if (!a.IsAllDay)
+                        if (!calendarEvent.IsAllDay)
                         {
-                            var eventStartTime = a.StartTime;
+                            var eventStartTime = calendarEvent.StartTime;
                             // A timed event is kept if it overlaps the range: it starts before the
                             // shifted end of the range and ends after its shifted start.
                             if (DateTimeHelper.FromUnshiftedDateTime(eventStartTime.DateTime) >= to.AsStartDate(dayStartShift))
@@ -53,24 +53,24 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                 return false;
                             }
 
-                            var eventEndTime = a.EndTime;
+                            var eventEndTime = calendarEvent.EndTime;
                             return DateTimeHelper.FromUnshiftedDateTime(eventEndTime.DateTime) > from.AsStartDate(dayStartShift);
                         }
 
                         // All-day events are always kept and stretched over the whole range below.
                         return true;
-                    }).Select(a =>
+                    }).Select(calendarEvent =>
                     {
                         var activity = createActivity();
                         // Prefixing the group id keeps event ids from different calendars apart.
-                        activity.SourceId = $"{group.GroupId}:{a.Id}";
+                        activity.SourceId = $"{group.GroupId}:{calendarEvent.Id}";
                         // The location is added in parentheses only when set, e.g. "Standup (Room
                         // 4)", otherwise just "Standup".
-                        activity.DisplayName = a.Summary + ($"{(string.IsNullOrEmpty(a.Location) ? "" : " (")}{a.Location}{(string.IsNullOrEmpty(a.Location) ? "" : ")")}");
-                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(a.Description);
-                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(a.Description);
+                        activity.DisplayName = calendarEvent.Summary + ($"{(string.IsNullOrEmpty(calendarEvent.Location) ? "" : " (")}{calendarEvent.Location}{(string.IsNullOrEmpty(calendarEvent.Location) ? "" : ")")}");
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calendarEvent.Description);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calendarEvent.Description);
                         activity.Group = group;
-                        if (a.IsAllDay)
+                        if (calendarEvent.IsAllDay)
                         {
                             activity.StartTime = from;
                             activity.EndTime = to;
@@ -80,8 +80,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             // Times are clamped to the range, so an event from 08:00 to 11:00 with
                             // a range starting at 09:00 gives 09:00 to 11:00.
-                            activity.StartTime = from > a.StartTime.DateTime ? from : a.StartTime.DateTime;
-                            activity.EndTime = to < a.EndTime.DateTime ? to : a.EndTime.DateTime;
+                            activity.StartTime = from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime;
+                            activity.EndTime = to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime;
                         }
 
                         return activity;

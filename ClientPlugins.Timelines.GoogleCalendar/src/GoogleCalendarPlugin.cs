@@ -36,9 +36,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
             GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
         {
-            TimelineType calendarTimelineType = null!;
-
-            calendarTimelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(DisplayName))
+            var calendarTimelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(DisplayName))
                 .WithAllowMultipleInstances(true);
             timelineTypeRegistry.RegisterTimeline(calendarTimelineType);
 

@@ -64,8 +64,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // The timeline key is the user id for the data store, so each timeline keeps its
                 // own stored sign-in; a null code receiver leaves the broker to use its default
                 // local receiver.
-                var result = await GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, timelineKey, cancellationToken, _fileDataStore, null).ConfigureAwait(false);
-                return result;
+                return await GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, timelineKey, cancellationToken, _fileDataStore, null).ConfigureAwait(false);
             }
             catch (ArgumentException)
             {
@@ -98,16 +97,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private async Task SetColors(string timelineKey)
         {
             var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
-            var result = await GoogleApiService.GetColorsAsync(calendarService);
-            CalendarColors = result;
+            CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }
 
         private Color ConvertArgbColor(int argb)
         {
             // The int is read as packed ARGB bits, with alpha in the top byte, so the WPF colour
             // gets the same four channels.
-            var system_color = System.Drawing.Color.FromArgb(argb);
-            return Color.FromArgb(system_color.A, system_color.R, system_color.G, system_color.B);
+            var systemColor = System.Drawing.Color.FromArgb(argb);
+            return Color.FromArgb(systemColor.A, systemColor.R, systemColor.G, systemColor.B);
         }
 
         private GoogleCalendarListItem ToGoogleCalendarListItem(CalendarListEntry calendarListEntry)

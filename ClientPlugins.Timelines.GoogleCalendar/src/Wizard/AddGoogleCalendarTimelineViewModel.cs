@@ -113,7 +113,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
                 // A new timeline counts as connected only once credentials were obtained; an
                 // edited timeline already has them, so only the absence of an error decides.
-                if (State.EditedTimeline == null && connectionHandlingInstance == null)
+                if (State.EditedTimeline == null && userCredential == null)
                 {
                     return false;
                 }
@@ -128,7 +128,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private readonly ITimelineFactory timelineFactory;
         private readonly GoogleCalendarService googleCalendarService;
-        private UserCredential connectionHandlingInstance;
+        private UserCredential userCredential;
         private CancellationTokenSource cancellationTokenSource;
 
         #endregion Fields
@@ -188,7 +188,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 // A failed request leaves no credential, which keeps ConnectionSuccessful false
                 // for a new timeline.
-                connectionHandlingInstance = null;
+                userCredential = null;
                 Error = e;
             }
             finally
@@ -205,7 +205,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // without one starts the sign-in again; any failure there also ends up in Error.
             try
             {
-                if (connectionHandlingInstance != null)
+                if (userCredential != null)
                     await LoadCalendarListAsync();
             }
             catch (Exception e)
@@ -220,8 +220,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // Credentials are keyed by this page's instanceGuid; the same key becomes TimelineKey
             // of a new timeline, so later list loads and the timeline find the same authorization.
-            connectionHandlingInstance = await googleCalendarService.GetCredentialsAsync(instanceGuid, cancellationToken);
-            return connectionHandlingInstance != null;
+            userCredential = await googleCalendarService.GetCredentialsAsync(instanceGuid, cancellationToken);
+            return userCredential != null;
         }
 
         private async Task LoadCalendarListAsync()
@@ -261,7 +261,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 timeline = (GoogleCalendarTimeline)State.EditedTimeline;
             }
-            else if (connectionHandlingInstance != null)
+            else if (userCredential != null)
             {
                 timeline = (GoogleCalendarTimeline) timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
                 timeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
@@ -280,7 +280,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Example: with one minute the timeline is refreshed sixty times an hour.
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
             
-            var checkedCalendars = CalendarList.Where(eSelectedCalendar => eSelectedCalendar.IsChecked).ToArray();
+            var checkedCalendars = CalendarList.Where(calendar => calendar.IsChecked).ToArray();
             // At least one calendar must be checked; an empty selection is reported as an error
             // and blocks finishing.
             if (!checkedCalendars.Any())
@@ -323,9 +323,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // The connect step reads and writes bound properties, so it is marshalled onto the UI
             // dispatcher; the background task only keeps the awaiting caller from blocking that
             // thread while it waits.
-            var check = await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke<bool>(() => connect()));
-            return check;
-           
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke<bool>(() => connect()));
         }
     }
 }
