@@ -38,9 +38,8 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 			// Each day's bounds are shifted by the day-start setting, so a "day" may not begin at
 			// midnight.
 			Activity[] events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), day.AsStartDateTime((TimeSpan)dayStartShift), day.AsEndDateTime((TimeSpan)dayStartShift), (TimeSpan)dayStartShift);
-			Activity[] array = events;
 			// Sorting happens only within one day; the outer loop supplies the order between days.
-			foreach (Activity item in array.OrderByDescending((Activity a) => a.EndTime))
+			foreach (Activity item in events.OrderByDescending(a => a.EndTime))
 			{
 				yield return item;
 			}

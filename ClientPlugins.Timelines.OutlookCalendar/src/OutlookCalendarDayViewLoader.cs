@@ -34,36 +34,27 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
 		{
 			try
 			{
-				foreach (Timeline timeline2 in timelinesWithTimestamps.Keys)
+				foreach (Timeline timeline in timelinesWithTimestamps.Keys)
 				{
 					try
 					{
-						OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline2;
+						OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
 						// Each timeline reports its own result as soon as it is loaded, so
 						// onLoadComplete runs once per timeline rather than once for the whole
 						// set.
-						onLoadComplete(new Timeline[1] { timeline2 }.ToDictionary(delegate(Timeline a)
-						{
-							return a;
-						}, (Timeline _) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)_settings.GetSnapshot(throwExceptionIfDefaultsNotRegistered: false).GetDayStartShift()), new Folder[0], null)), null);
+						onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)_settings.GetSnapshot(throwExceptionIfDefaultsNotRegistered: false).GetDayStartShift()), new Folder[0], null)), null);
 					}
 					catch (Exception ex)
 					{
 						ApplicationLog.WriteError(ex);
-						onLoadComplete(new Timeline[1] { timeline2 }.ToDictionary(delegate(Timeline a)
-						{
-							return a;
-						}, (Timeline _) => (DayViewLoadResult)null), ex);
+						onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ => (DayViewLoadResult)null), ex);
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				ApplicationLog.WriteError(ex2);
-				onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(delegate(Timeline a)
-				{
-					return a;
-				}, (Timeline _) => (DayViewLoadResult)null), ex2);
+				ApplicationLog.WriteError(ex);
+				onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, _ => (DayViewLoadResult)null), ex);
 			}
 		});
 	}

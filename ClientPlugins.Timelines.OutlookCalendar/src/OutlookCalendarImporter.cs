@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar;
 /// </summary>
 public static class OutlookCalendarImporter
 {
-    public static Activity[] GetEvents(List<global::ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
+    public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
     {
         object objApp = null;
         try

@@ -31,9 +31,7 @@ public class OutlookCalendarPlugin
         OutlookCalendarDayViewLoader loader,
         OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
     {
-        TimelineType calendarTimelineType = null!;
-
-        calendarTimelineType = new TimelineType(pluginContext.Spec, OutlookCalendarPluginConstants.TimelineTypeName, () => translator.GetTranslation(NAME_TRANSLATION_KEY))
+        var calendarTimelineType = new TimelineType(pluginContext.Spec, OutlookCalendarPluginConstants.TimelineTypeName, () => translator.GetTranslation(NAME_TRANSLATION_KEY))
             .WithAllowMultipleInstances(true);
         timelineTypeRegistry.RegisterTimeline(calendarTimelineType);
 
