@@ -12,7 +12,6 @@ namespace Plugins.CustomTitle
     public class CustomTitleFileWatcher
     {
         private readonly object @lock;
-        private EventHandler changed;
         private readonly string path;
         private FileSystemWatcher watcher;
         private FileSystemWatcher directoryWatcher;
@@ -20,39 +19,13 @@ namespace Plugins.CustomTitle
         private readonly string directoryName;
         private readonly string parentDirectory;
 
-        /// <summary>
-        /// Lock-free add and remove: retries until no other thread swapped the delegate between the
-        /// read and the exchange.
-        /// </summary>
-        public event EventHandler Changed
-        {
-            add
-            {
-                EventHandler snapshot, tmp;
-                do
-                {
-                    snapshot = changed;
-                    tmp = (EventHandler)Delegate.Combine(snapshot, value);
-                }
-                while (snapshot != Interlocked.CompareExchange(ref changed, tmp, snapshot));
-            }
-            remove
-            {
-                EventHandler snapshot, tmp;
-                do
-                {
-                    snapshot = changed;
-                    tmp = (EventHandler)Delegate.Remove(snapshot, value);
-                }
-                while (snapshot != Interlocked.CompareExchange(ref changed, tmp, snapshot));
-            }
-        }
+        public event EventHandler Changed;
 
         public CustomTitleFileWatcher(string path)
         {
             @lock = new object();
             // Starting with an empty handler lets CallChanged invoke without a null check.
-            changed += delegate { };
+            Changed += delegate { };
             this.path = path;
             this.parentDirectory = Path.GetDirectoryName(path);
             // The watchers are rooted one level above the file's folder so a rename of that folder
@@ -161,7 +134,7 @@ namespace Plugins.CustomTitle
 
         private void CallChanged()
         {
-            changed(this, EventArgs.Empty);
+            Changed(this, EventArgs.Empty);
         }
     }
 }

@@ -9,7 +9,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Plugins.CustomTitle
 {
-    [DocumentRetreiver(DocumentCacheOption = default(DocumentCacheOption), CallOrder = 11)]
+    [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.Never, CallOrder = 11)]
     public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
     {
         private class RuleEntry
@@ -72,16 +72,15 @@ namespace Plugins.CustomTitle
         /// Returns null when the column is absent or blank, so an empty column counts the same as a
         /// missing one.
         /// </summary>
-        internal static string? GetRuleField(string[] strings, int index)
+        internal static string? GetRuleField(string[] clauses, int index)
         {
-            if (strings.Length <= index)
+            if (clauses.Length <= index)
             {
                 return null;
             }
-            string? s = strings[index];
 
-            string? value = s == null ? null : s.Trim();
-            if (value != null && !string.IsNullOrEmpty(value))
+            string? value = clauses[index]?.Trim();
+            if (!string.IsNullOrEmpty(value))
             {
                 return value;
             }
@@ -249,14 +248,14 @@ namespace Plugins.CustomTitle
                         {
                             if (jumpListRecentFileRetriever.IsEnabled)
                             {
-                                (string? RetrievedDocumentName, bool isRetryExceeded) = jumpListRecentFileRetriever.GetRecentFilePathDocument(documentGroupName, application.ProcessId.Value);
+                                (string? retrievedDocumentName, bool isRetryExceeded) = jumpListRecentFileRetriever.GetRecentFilePathDocument(documentGroupName, application.ProcessId.Value);
 
                                 // A path found in the jump list replaces the name taken from the
                                 // title.
                                 DocumentInfo documentInfo = new DocumentInfo()
                                 {
                                     DocumentGroupName = documentGroupName,
-                                    DocumentName = RetrievedDocumentName ?? documentName,
+                                    DocumentName = retrievedDocumentName ?? documentName,
                                     DocumentType = "NonApplicationLevelTracking"
                                 };
                                 // The result is cached only once the jump-list retries are used
@@ -265,7 +264,7 @@ namespace Plugins.CustomTitle
                                 // path is cached only if the recent-file cache agrees.
                                 if (isRetryExceeded)
                                 {
-                                    if (RetrievedDocumentName != null || recentFileCache.CheckJumpListFileRetryExceeded(true))
+                                    if (retrievedDocumentName != null || recentFileCache.CheckJumpListFileRetryExceeded(true))
                                     {
                                         recentFileCache.Cache(application, documentInfo);
                                     }
@@ -294,22 +293,21 @@ namespace Plugins.CustomTitle
         }
 
         /// <summary>
-        /// Every match of the pattern in s is replaced with the template expanded by Match.Result,
+        /// Every match of the pattern in the title is replaced with the template expanded by Match.Result,
         /// and the rest of the title is kept. For example, title "a.txt - Notepad", pattern "(.*) -
         /// Notepad" and template "$1" give "a.txt". The method returns false when nothing matched,
         /// and then value is the unchanged title.
         /// </summary>
-        private bool MatchWithCSharpExpressions(string s, string? setting, string? eval, out string value)
+        private bool MatchWithCSharpExpressions(string title, string? pattern, string? template, out string value)
         {
-            int lineIndex = 0;
-            string scanTarget = Regex.Replace(s, setting, m =>
+            int matchCount = 0;
+            value = Regex.Replace(title, pattern, m =>
             {
-                lineIndex += 1;
-                return m.Result(eval);
+                matchCount += 1;
+                return m.Result(template);
             });
 
-            value = scanTarget;
-            return lineIndex > 0;
+            return matchCount > 0;
         }
 
         public void Dispose()
@@ -326,12 +324,10 @@ namespace Plugins.CustomTitle
             {
                 // Stopping first keeps the handler from being attached twice to two watchers.
                 StopWatch();
-                {
-                    customTitleFileWatcher = new CustomTitleFileWatcher(LocalRulesFilePath);
-                    customTitleFileWatcher.Changed += FileWatcher_Changed;
+                customTitleFileWatcher = new CustomTitleFileWatcher(LocalRulesFilePath);
+                customTitleFileWatcher.Changed += FileWatcher_Changed;
 
-                    customTitleFileWatcher.Start();
-                }
+                customTitleFileWatcher.Start();
             }
             catch (Exception ex)
             {
