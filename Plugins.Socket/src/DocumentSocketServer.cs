@@ -7,16 +7,9 @@ public partial class DocumentSocketServer
 {
     public DocumentSocketServer()
     {
-        TimeSpan? locktimeout = TimeSpan.FromMinutes(_browserMessageCacheCleanupInterval);
+        DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, TimeSpan.FromMinutes(_browserMessageCacheCleanupInterval), null);
 
-        int? maxItems = null;
-
-        DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(maxItems, locktimeout, null);
-
-        locktimeout = TimeSpan.FromMinutes(_browserMessageCacheCleanupInterval);
-        maxItems = null;
-
-        DocumentCacheById = new LruCache<int?, BrowserMessage>(maxItems, locktimeout, null);
+        DocumentCacheById = new LruCache<int?, BrowserMessage>(null, TimeSpan.FromMinutes(_browserMessageCacheCleanupInterval), null);
 
         Timer timer = new Timer()
         {
